@@ -32,7 +32,6 @@ public class LayoutGeneratorTests
         Write(folder, "_CVT_/cache.bin", "converted");
         Write(folder, "layout.json", "{\"content\":[]}");
         Write(folder, "manifest.json", "{\"title\":\"Test\",\"total_package_size\":\"1\",\"dependencies\":[]}");
-        long manifestLength = new FileInfo(Path.Combine(folder, "manifest.json")).Length;
 
         Assert.True(Generate(folder));
 
@@ -47,7 +46,8 @@ public class LayoutGeneratorTests
         }
 
         long expected = listed.Sum(p => new FileInfo(Path.Combine(folder, p)).Length)
-            + manifestLength + new FileInfo(Path.Combine(folder, "layout.json")).Length;
+            + new FileInfo(Path.Combine(folder, "manifest.json")).Length
+            + new FileInfo(Path.Combine(folder, "layout.json")).Length;
         using var manifest = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "manifest.json")));
         Assert.Equal(expected.ToString("D20"), manifest.RootElement.GetProperty("total_package_size").GetString());
         Assert.Equal("Test", manifest.RootElement.GetProperty("title").GetString());

@@ -134,7 +134,11 @@ public static class MSFSLayoutGenerator
                     // 4. Write back
                     string updatedJson = JsonSerializer.Serialize(manifestData, options);
                     // Serializing with the shared options rewrites the whole file indented, so the
-                    // manifest's formatting can change even though only one value does.
+                    // manifest's formatting can change even though only one value does; the total
+                    // counts the rewritten manifest, whose length the 20-digit padding keeps fixed.
+                    totalSize += Encoding.UTF8.GetByteCount(updatedJson) - new FileInfo(manifestPath).Length;
+                    manifestData["total_package_size"] = totalSize.ToString().PadLeft(20, '0');
+                    updatedJson = JsonSerializer.Serialize(manifestData, options);
                     File.WriteAllText(manifestPath, updatedJson);
                 }
             }
