@@ -35,7 +35,6 @@ namespace AppUpdater
                 string extractPath = args[2];
                 string exeName = args[3];
 
-                // WAIT FOR EXIT
                 File.AppendAllText(logPath, $"Waiting for PID {pid} to exit...\n");
                 try
                 {
@@ -56,7 +55,6 @@ namespace AppUpdater
                 // Gives the system a moment to release file handles after the process has exited.
                 Thread.Sleep(1000); 
 
-                // VERIFY
                 if (!File.Exists(zipPath))
                 {
                     File.AppendAllText(logPath, $"Error: ZIP not found at {zipPath}\n");
@@ -125,7 +123,6 @@ namespace AppUpdater
                 // retried from this archive.
                 File.Delete(zipPath);
 
-                // RESTART
                 string finalExePath = Path.Combine(extractPath, exeName);
                 if (File.Exists(finalExePath))
                 {

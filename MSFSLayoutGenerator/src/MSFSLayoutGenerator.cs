@@ -37,7 +37,7 @@ public static class MSFSLayoutGenerator
                     return false;
                 }
 
-                // 1. Build the data model
+                // Build the data model
                 LayoutRoot root = new LayoutRoot();
                 long totalSize = 0;
 
@@ -45,7 +45,7 @@ public static class MSFSLayoutGenerator
                 // be overwritten.
                 string[] files = Directory.GetFiles(rootFolder, "*.*", SearchOption.AllDirectories);
 
-                // CREATE THE SERIALIZER OPTIONS ONCE HERE
+                // Created once and shared by layout.json and the manifest
                 var jsonSerializerOptions = new JsonSerializerOptions 
                 { 
                     WriteIndented = true,
@@ -72,7 +72,7 @@ public static class MSFSLayoutGenerator
                         {
                             // The manifest's own size is part of the package total even though it
                             // is never listed in the content.
-                            totalSize += fileInfo.Length; // Still count manifest.json to update it!
+                            totalSize += fileInfo.Length;
                         }
                         continue; 
                     }
@@ -89,17 +89,15 @@ public static class MSFSLayoutGenerator
                     }
                 }
 
-                // 2. Serialize to JSON
+                // Serialize to JSON
                 string jsonOutput = JsonSerializer.Serialize(root, jsonSerializerOptions);
 
-                // 3. Write Layout.json
+                // Write layout.json
                 File.WriteAllText(layoutJsonPath, jsonOutput.Replace("\r\n", "\n"));
 
-                // --- 4. Size Calculation ---
-                // Add the size of the newly created Layout.json itself
+                // Add the size of the newly created layout.json itself
                 totalSize += new FileInfo(layoutJsonPath).Length;
 
-                // UPDATE MANIFEST
                 UpdateManifestSize(rootFolder, totalSize, jsonSerializerOptions);
 
                 return true;
@@ -119,19 +117,19 @@ public static class MSFSLayoutGenerator
 
             try
             {
-                // 1. Read the manifest
+                // Read the manifest
                 string json = File.ReadAllText(manifestPath);
                 
-                // 2. Deserialize into a Dictionary (preserves other manifest fields)
+                // Deserialize into a Dictionary (preserves other manifest fields)
                 var manifestData = JsonSerializer.Deserialize<Dictionary<string, object>>(json, options);
 
                 // A manifest without total_package_size is left untouched.
                 if (manifestData != null && manifestData.ContainsKey("total_package_size"))
                 {
-                    // 3. Update the value, padded to 20 digits.
+                    // Update the value, padded to 20 digits.
                     manifestData["total_package_size"] = totalSize.ToString().PadLeft(20, '0');
 
-                    // 4. Write back
+                    // Write back
                     string updatedJson = JsonSerializer.Serialize(manifestData, options);
                     // Serializing with the shared options rewrites the whole file indented, so the
                     // manifest's formatting can change even though only one value does; the total
